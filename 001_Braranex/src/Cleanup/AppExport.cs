@@ -1,6 +1,7 @@
 using App.Strings;
 using Braranex.Core;
 using Braranex.Core.Models;
+using Debloat;
 using System;
 using System.Collections.Generic;
 using System.Linq;

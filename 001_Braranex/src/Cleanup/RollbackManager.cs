@@ -281,7 +281,7 @@ public sealed class RollbackManager
             TransactionId = txId,
             AppId = app.Id,
             AppName = app.DisplayName,
-            Status = hasQueuedFiles ? TransactionStatus.CompletedWithWarnings : TransactionStatus.Completed,
+            Status = hasQueuedFiles ? TransactionStatus.CompletedRebootRequired : TransactionStatus.Completed,
             RestorePointDescription = restorePointDesc,
             RegistryBackupFile = registryBackupFile,
             QuarantineDirectory = txDir,

@@ -10,6 +10,13 @@ namespace Cleanup
         Tertiary,
         Quaternary,
         Quinary,
-        Senary
+        Senary,
+        // The command names AppExport parses arguments into, one per tier in the same order.
+        Interactive = Primary,
+        Help = Secondary,
+        List = Tertiary,
+        Scan = Quaternary,
+        Export = Quinary,
+        Search = Senary
     }
 }

@@ -1,5 +1,6 @@
 using App.Strings;
 using Microsoft.Win32;
+using Braranex.Core.Abstractions;
 using Braranex.Core.Models;
 using System.Diagnostics;
 using System.IO;
@@ -8,7 +9,7 @@ using System.Linq;
 
 namespace Cleanup;
 
-public sealed class SystemHygieneService
+public sealed class SystemHygieneService : IScheduledTaskCatalog
 {
     private static readonly HashSet<string> ProtectedNames = new(StringComparer.OrdinalIgnoreCase)
     {
@@ -289,6 +290,20 @@ public sealed class SystemHygieneService
             list.Add(new ManagedScheduledTask { Id = "task\\" + taskPath, TaskPath = taskPath, Name = name, Author = string.IsNullOrWhiteSpace(author) ? null : author, State = state, Command = command, NextRunTime = string.IsNullOrWhiteSpace(nextRun) ? null : nextRun, IsEnabled = isEnabled, IsSystemTask = isSystem, IsProtected = taskPath.StartsWith(@"\Microsoft", StringComparison.OrdinalIgnoreCase) });
         }
         return list.OrderBy(x => x.IsProtected).ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
+    /// <summary>
+    /// Every task, protected ones included, with the executable of its "Task To Run".
+    /// </summary>
+    public IReadOnlyList<ScheduledTaskEntry> ListScheduledTasks()
+        => GetScheduledTasksAsync(showProtected: true).GetAwaiter().GetResult()
+            .Select(task => new ScheduledTaskEntry(task.TaskPath, task.Name, ExtractExecutablePath(task.Command) is { } executable ? [executable] : []))
+            .ToList();
+
+    public void DisableScheduledTask(string taskName)
+    {
+        var result = SetScheduledTaskEnabledAsync(taskName, false).GetAwaiter().GetResult();
+        if (!result.Succeeded) throw new InvalidOperationException(result.Error);
     }
 
     public async Task<SystemHygieneActionResult> SetScheduledTaskEnabledAsync(string taskName, bool enable, CancellationToken token = default)

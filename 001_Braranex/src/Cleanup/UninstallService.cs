@@ -164,13 +164,13 @@ public sealed class UninstallService
             outcomes.Add(new AppUninstallOutcome(
                 AppId: app.Id,
                 AppName: app.DisplayName,
-                Succeeded: runResult.Succeeded,
-                Message: runResult.Message,
-                LeftoversCount: leftovers.Count,
+                NativeUninstallSucceeded: runResult.Succeeded,
+                NativeMessage: runResult.Message,
+                LeftoversFound: leftovers.Count,
                 LeftoversCleaned: leftoversCleaned,
-                RequiresReboot: itemRequiresReboot,
+                RebootRequired: itemRequiresReboot,
                 TransactionId: transId,
-                Errors: itemErrors));
+                Warnings: itemErrors));
         }
 
         return outcomes;
@@ -224,12 +224,12 @@ public sealed class UninstallService
         return new AppUninstallOutcome(
             AppId: app.Id,
             AppName: app.DisplayName,
-            Succeeded: true,
-            Message: string.Empty,
-            LeftoversCount: leftovers.Count,
+            NativeUninstallSucceeded: true,
+            NativeMessage: string.Empty,
+            LeftoversFound: leftovers.Count,
             LeftoversCleaned: rollbackTransaction.Entries.Count,
-            RequiresReboot: itemRequiresReboot,
+            RebootRequired: itemRequiresReboot,
             TransactionId: rollbackTransaction.TransactionId,
-            Errors: itemErrors);
+            Warnings: itemErrors);
     }
 }

@@ -1,3 +1,5 @@
+using ExportSource = Cleanup.ServiceTier;
+
 namespace Debloat;
 
 /// <summary>

@@ -1,9 +1,10 @@
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
-using Braranex.Core.Cleanup;
+using App.TaskScheduling;
 using Braranex.Core.Ipc;
-using Braranex.Core.Scanning;
+using Braranex.Core.Unlocker;
+using Cleanup;
 using Braranex.Core.Security;
 using Braranex.Host.Strings;
 
@@ -134,45 +135,31 @@ internal static class PipeHostService
     }
 
     /// <summary>
-    /// A new object graph is built for each request. All components share one ProcessScanner and
-    /// one UninstallContext.
+    /// A new object graph is built for each request. All components share one file system, registry,
+    /// service and task access.
     /// </summary>
     private static async Task<IpcResponse> DispatchCoreMethodAsync(
         IpcRequest request,
         CancellationToken cancellationToken)
     {
-        var processScanner = new ProcessScanner();
-        var leftoverScanner = new LeftoverScanner();
-        var leftoverRemover = new LeftoverRemover();
-        var installerLocator = new InstallerLocator();
-        var installerPathResolver = new InstallerPathResolver();
-        var statusReporter = new StatusReporter();
+        var fileSystem = new FileSystemService();
+        var registry = new RegistryService();
+        var services = new ServiceCatalog();
+        var tasks = new SystemHygieneService();
+        var processRunner = new ProcessRunner();
+        var safety = new ProtectionChecker();
+        var leftoverScanner = new LeftoverScanner(fileSystem, registry, services, tasks, safety);
+        var statusReporter = new SystemRestoreService(processRunner);
         var manifestStore = new ManifestStore();
-        var uninstallContext = new UninstallContext(installerPathResolver, processScanner);
-        var unlocker = new FileUnlocker(processScanner, uninstallContext);
-        var uninstallRunner = new UninstallRunner(
-            processScanner,
+        var unlocker = new FileUnlocker();
+        var uninstallRunner = new RollbackManager(fileSystem, registry, services, tasks, statusReporter, safety);
+        var orchestrator = new UninstallService(
+            new AppUninstaller(processRunner),
             leftoverScanner,
-            leftoverRemover,
-            installerLocator,
-            statusReporter,
-            uninstallContext,
-            null);
-        var pipeline = new UninstallPipeline(
-            processScanner,
-            leftoverScanner,
-            leftoverRemover,
-            installerLocator,
-            uninstallContext);
-        var restoreGuard = new RestorePointGuard(manifestStore);
-        var appNameScope = new AppNameScope(null);
-        var orchestrator = new CleanupOrchestrator(
-            restoreGuard,
-            pipeline,
             uninstallRunner,
             unlocker,
             statusReporter,
-            appNameScope);
+            manifestStore);
 
         var method = request.Method;
         // Method names use ordinal, case-sensitive == matching. Any name that matches no branch
@@ -180,7 +167,7 @@ internal static class PipeHostService
         if (method == StringTable.LookupString07())
         {
             var payload = Deserialize<RunUninstallBatchPayload>(request.PayloadJson);
-            var outcomes = await orchestrator.RunBatchAsync(
+            var outcomes = await orchestrator.UninstallBatchAsync(
                 payload.Targets,
                 payload.AllInstalledApps,
                 payload.Options,
@@ -192,7 +179,7 @@ internal static class PipeHostService
         if (method == StringTable.LookupString08())
         {
             var payload = Deserialize<CleanLeftoversPayload>(request.PayloadJson);
-            var result = uninstallRunner.CleanLeftovers(
+            var result = uninstallRunner.QuarantineLeftovers(
                 payload.App,
                 payload.Items,
                 payload.CreateRestorePoint,
@@ -215,20 +202,15 @@ internal static class PipeHostService
             // The payload is itself a JSON string, so it must arrive quoted, for example
             // "\"abc\"", and not as bare text.
             var transactionId = Deserialize<string>(request.PayloadJson);
-            var result = uninstallRunner.Restore(transactionId);
+            var result = uninstallRunner.RestoreTransaction(transactionId);
             return Ok(result);
         }
 
         if (method == StringTable.LookupString11())
         {
             var payload = Deserialize<MonitorInstallPayload>(request.PayloadJson);
-            var monitor = new InstallMonitor(
-                leftoverScanner,
-                processScanner,
-                leftoverRemover,
-                installerLocator,
-                appNameScope);
-            var manifest = await monitor.MonitorAndSnapshotAsync(
+            var monitor = new UninstallRecorder(registry, fileSystem, services, tasks, manifestStore);
+            var manifest = await monitor.RunInstallerAsync(
                 payload.InstallerPath,
                 payload.Arguments,
                 payload.AppNameHint,
@@ -240,7 +222,7 @@ internal static class PipeHostService
         if (method == StringTable.LookupString12())
         {
             var argument = Deserialize<string>(request.PayloadJson);
-            if (!statusReporter.TryRun(argument, out var error))
+            if (!statusReporter.TryValidate(argument, out var error))
             {
                 // A failed run with no error text still returns a non-null message.
                 return new IpcResponse { Ok = false, Error = error ?? StringTable.LookupString13() };

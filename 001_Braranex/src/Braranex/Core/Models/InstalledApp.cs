@@ -109,7 +109,7 @@ public sealed record InstalledApp
                         or InstallerFramework.Wix
                         or InstallerFramework.Nsis
                         or InstallerFramework.InstallShield
-                        or InstallerFramework.BurnBundle
+                        or InstallerFramework.WixBurn
                         or InstallerFramework.Squirrel
                         or InstallerFramework.AdvancedInstaller
                         or InstallerFramework.Electron

@@ -21,6 +21,11 @@ namespace Braranex.Core.Models
         EpicGames,
         Scoop,
         Chocolatey,
-        Portable
+        Portable,
+        Wix,
+        AdvancedInstaller,
+        Electron,
+        WindowsImaging,
+        WixPack
     }
 }
