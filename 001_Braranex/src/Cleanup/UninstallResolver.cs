@@ -27,8 +27,10 @@ public static partial class UninstallResolver
         }
 
         // Order matters: these checks run top to bottom and the first hit wins, so a string
-        // holding both "unins" and "/S" is classed as Inno Setup, never NSIS.
-        if (combined.Contains("unins000", StringComparison.OrdinalIgnoreCase) || combined.Contains("unins", StringComparison.OrdinalIgnoreCase) || combined.Contains("inno", StringComparison.OrdinalIgnoreCase))
+        // holding both "unins000" and "/S" is classed as Inno Setup, never NSIS. Inno names its
+        // uninstallers unins000.exe, unins001.exe and so on; NSIS uninst.exe and Squirrel's
+        // --uninstall must not match here.
+        if (combined.Contains("unins000", StringComparison.OrdinalIgnoreCase) || combined.Contains("unins0", StringComparison.OrdinalIgnoreCase) || combined.Contains("inno", StringComparison.OrdinalIgnoreCase))
         {
             return InstallerFramework.InnoSetup;
         }
