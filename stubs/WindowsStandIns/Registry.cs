@@ -69,8 +69,6 @@ public sealed class RegistryKey : IDisposable
         return Find(path) is null ? null : Child(segments, path);
     }
 
-    public RegistryKey CreateSubKey(string subkey) => CreateSubKey(subkey, true);
-
     public RegistryKey CreateSubKey(string subkey, bool writable)
     {
         var segments = Split(subkey);
@@ -118,21 +116,6 @@ public sealed class RegistryKey : IDisposable
         return KindOf(entry);
     }
 
-    public void SetValue(string? name, object value)
-    {
-        ArgumentNullException.ThrowIfNull(value);
-        var kind = value switch
-        {
-            int => RegistryValueKind.DWord,
-            long => RegistryValueKind.QWord,
-            byte[] => RegistryValueKind.Binary,
-            string[] => RegistryValueKind.MultiString,
-            Array => throw new ArgumentException($"RegistryKey.SetValue does not support arrays of type '{value.GetType().Name}'. Only byte[] and string[] are supported."),
-            _ => RegistryValueKind.String,
-        };
-        SetValue(name, value, kind);
-    }
-
     public void SetValue(string? name, object value, RegistryValueKind valueKind)
     {
         ArgumentNullException.ThrowIfNull(value);
@@ -160,8 +143,6 @@ public sealed class RegistryKey : IDisposable
         WriteValues(dir, values);
     }
 
-    public void DeleteValue(string name) => DeleteValue(name, true);
-
     public void DeleteValue(string name, bool throwOnMissingValue)
     {
         var values = ReadValues();
@@ -174,8 +155,6 @@ public sealed class RegistryKey : IDisposable
         values.Remove(key);
         WriteValues(Find(_path)!, values);
     }
-
-    public void DeleteSubKeyTree(string subkey) => DeleteSubKeyTree(subkey, true);
 
     public void DeleteSubKeyTree(string subkey, bool throwOnMissingSubKey)
     {
