@@ -19,16 +19,17 @@ public class RecorderAndUpdateTests
             ["OldSvc", "ContosoSvc"], [@"\Old", @"\Contoso\Updater"]);
         string kept = env.File("Contoso/app.exe", "MZ");
         string temp = env.File("tmp/setup.tmp", "x");
+        string sibling = Path.GetDirectoryName(env.File("tmpSibling/a.txt", "x"))!;
 
         var manifest = UninstallRecorder.BuildManifest(before, after, "Contoso", "Contoso Ltd", "/setup.exe",
             [" \"" + kept + "\" ", temp, Path.Combine(env.Root, "Contoso", "deleted.dll")],
-            [Path.Combine(env.Root, "Contoso") + "/"],
+            [Path.Combine(env.Root, "Contoso") + "/", Path.Combine(env.Root, "tmp"), sibling],
             [@"HKEY_LOCAL_MACHINE\SOFTWARE\Contoso", @"HKLM\software\contoso", @"HKEY_CURRENT_USER\Software\Contoso"],
             new FileSystemService());
 
         Assert.Equal([@"HKCU\Software\Contoso", @"HKLM\SOFTWARE\Contoso", $@"HKLM\{uninstall}\Contoso"], manifest.CreatedRegistryKeys);
         Assert.Equal([kept], manifest.CreatedFiles);
-        Assert.Equal([Path.Combine(env.Root, "Contoso")], manifest.CreatedDirectories);
+        Assert.Equal([Path.Combine(env.Root, "Contoso"), sibling], manifest.CreatedDirectories);
         Assert.Equal(["ContosoSvc"], manifest.CreatedServices);
         Assert.Equal([@"\Contoso\Updater"], manifest.CreatedScheduledTasks);
         Assert.Equal(("Contoso", "Contoso Ltd"), (manifest.AppName, manifest.Publisher));

@@ -30,13 +30,15 @@ public class ScanTests
         env.File("Epic/broken.item", "{");
         var epic = Assert.Single(scanner.ScanEpicApps(Path.Combine(env.Root, "Epic")));
         Assert.Equal(("Epic_Fort", @"D:\Games\Fortress", 99L), (epic.Id, epic.InstallLocation, epic.EstimatedSizeBytes));
-        Assert.Equal("com.epicgames.launcher://apps/Fort%20Game.exe?action=uninstall&silent=false", epic.UninstallString);
+        Assert.Equal("com.epicgames.launcher://apps/Fort?action=uninstall&silent=false", epic.UninstallString);
 
         env.File("choco/git/git.nuspec", "<package xmlns=\"http://schemas.microsoft.com/packaging/2015/06/nuspec.xsd\"><metadata><id>git</id><version>2.45.0</version><title>Git</title><authors>The Git Team</authors></metadata></package>");
         env.File("choco/plain/readme.txt", "x");
+        env.File("choco/gitChocolatey/readme.txt", "x");
+        env.File("choco/chocolatey/readme.txt", "x");
         var choco = scanner.ScanChocolateyApps(Path.Combine(env.Root, "choco")).OrderBy(app => app.Id).ToList();
-        Assert.Equal(["Chocolatey_git", "Chocolatey_plain"], choco.Select(app => app.Id));
-        Assert.Equal(("Git", "2.45.0", "The Git Team", "choco uninstall git -y"), (choco[0].DisplayName, choco[0].Version, choco[0].Publisher, choco[0].QuietUninstallString));
+        Assert.Equal(["Chocolatey_chocolatey", "Chocolatey_git", "Chocolatey_plain"], choco.Select(app => app.Id));
+        Assert.Equal(("Git", "2.45.0", "The Git Team", "choco uninstall git -y"), (choco[1].DisplayName, choco[1].Version, choco[1].Publisher, choco[1].QuietUninstallString));
     }
 
     [Fact]
@@ -65,7 +67,8 @@ public class ScanTests
             {"addons":[
               {"id":"blocker@contoso","type":"extension","version":"2.0","location":"app-profile","defaultLocale":{"name":"Contoso Blocker","description":"Blocks"}},
               {"id":"theme@contoso","type":"theme","version":"1.0"},
-              {"id":"screenshots@mozilla.org","type":"extension","version":"1.0","location":"app-system-defaults"}
+              {"id":"screenshots@mozilla.org","type":"extension","version":"1.0","location":"app-system-defaults"},
+              {"id":"builtin@mozilla.org","type":"extension","location":"app-builtin"}
             ]}
             """);
         env.File(profile + "/extensions/blocker@contoso.xpi", "12345");
@@ -73,12 +76,12 @@ public class ScanTests
 
         var extensions = await new ExtensionManager(new FileSystemService()).GetExtensionsAsync();
 
-        Assert.Equal(["Contoso Blocker", "screenshots@mozilla.org"], extensions.Select(extension => extension.Name));
-        var blocker = extensions[0];
+        Assert.Equal(["builtin@mozilla.org", "Contoso Blocker", "screenshots@mozilla.org"], extensions.Select(extension => extension.Name));
+        Assert.Equal([true, false, true], extensions.Select(extension => extension.IsSystemOrBuiltin));
+        var blocker = extensions[1];
         Assert.Equal(("Firefox|abc.default|blocker@contoso", "2.0", "Blocks", 5L), (blocker.Id, blocker.Version, blocker.Description, blocker.EstimatedSizeBytes));
         Assert.EndsWith("blocker@contoso.xpi", blocker.InstallPath);
-        Assert.True(extensions[1].IsSystemOrBuiltin);
-        Assert.Equal(string.Empty, extensions[1].InstallPath);
+        Assert.Equal(string.Empty, extensions[2].InstallPath);
     }
 
     [Fact]

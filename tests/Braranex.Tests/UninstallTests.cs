@@ -80,9 +80,14 @@ public class UninstallTests
         var msi = UninstallResolver.BuildUninstallCommand(App("Msi", InstallerFramework.Msi) with { ProductCode = ProductCode, UninstallString = $"MsiExec.exe /I{ProductCode}" }, silent: true);
         Assert.Equal(new UninstallCommand("msiexec.exe", $"/x {ProductCode} /qn /norestart", true), msi);
 
-        // A raw MsiExec string without product code goes through cmd and is never called silent.
-        var raw = UninstallResolver.BuildUninstallCommand(App("Raw", InstallerFramework.Unknown) with { UninstallString = $"MsiExec.exe /X{ProductCode}" }, silent: true);
-        Assert.Equal(new UninstallCommand("cmd", $"/c MsiExec.exe /X{ProductCode} /qn /norestart", false), raw);
+        // A raw MsiExec string without product code goes through cmd, with the quiet flags only when silent.
+        var raw = App("Raw", InstallerFramework.Unknown) with { UninstallString = $"MsiExec.exe /X{ProductCode}" };
+        Assert.Equal(new UninstallCommand("cmd", $"/c MsiExec.exe /X{ProductCode} /qn /norestart", true), UninstallResolver.BuildUninstallCommand(raw, silent: true));
+        Assert.Equal(new UninstallCommand("cmd", $"/c MsiExec.exe /X{ProductCode}", false), UninstallResolver.BuildUninstallCommand(raw, silent: false));
+
+        // Scoop's uninstall string already is the whole command.
+        var scoop = App("Scoop", InstallerFramework.Scoop) with { Source = AppSource.Scoop, UninstallString = "scoop uninstall spotify" };
+        Assert.Equal(new UninstallCommand("cmd", "/c scoop uninstall spotify", false), UninstallResolver.BuildUninstallCommand(scoop, silent: false));
 
         // Unknown frameworks get no flags and are not silent; interactive runs keep the arguments as given.
         Assert.False(UninstallResolver.BuildUninstallCommand(App("U", InstallerFramework.Unknown) with { UninstallString = @"C:\App\remove.exe /u" }, true)!.IsSilent);

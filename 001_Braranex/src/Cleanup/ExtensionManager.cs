@@ -421,8 +421,9 @@ public sealed class ExtensionManager
                     string resolvedVersion = addon.TryGetProperty("version", out var v) ? v.GetString() ?? string.Empty : string.Empty;
                     string locationType = addon.TryGetProperty("location", out var loc) ? loc.GetString() ?? string.Empty : string.Empty;
 
-                    // Location strings containing "app-" or "system" mark the add-on as built-in.
-                    bool isSystem = locationType.Contains("app-", StringComparison.OrdinalIgnoreCase) || locationType.Contains("system", StringComparison.OrdinalIgnoreCase);
+                    // Location strings containing "app-builtin" or "system" mark the add-on as
+                    // built-in; "app-profile" holds the extensions that the user installed.
+                    bool isSystem = locationType.Contains("app-builtin", StringComparison.OrdinalIgnoreCase) || locationType.Contains("system", StringComparison.OrdinalIgnoreCase);
 
                     string resolvedName = id;
                     string resolvedDescription = string.Empty;

@@ -195,12 +195,6 @@ public sealed partial class InstalledAppScanner2
                         ? sizeVal
                         : 0L;
 
-                    // The uninstall URI uses LaunchExecutable when present, otherwise AppName, and
-                    // is escaped because it is embedded in a URI path.
-                    var launchName = root.TryGetProperty("LaunchExecutable", out var leEl)
-                        ? (leEl.GetString() ?? appName)
-                        : appName;
-
                     apps.Add(new InstalledApp
                     {
                         Id = EpicIdPrefix + appName,
@@ -210,7 +204,7 @@ public sealed partial class InstalledAppScanner2
                         Source = AppSource.EpicGames,
                         Framework = InstallerFramework.EpicGames,
                         InstallLocation = installLocation,
-                        UninstallString = EpicUninstallUriTemplate + Uri.EscapeDataString(launchName) + EpicUninstallUriSuffix,
+                        UninstallString = EpicUninstallUriTemplate + Uri.EscapeDataString(appName) + EpicUninstallUriSuffix,
                         EstimatedSizeBytes = estimatedSize
                     });
                 }
@@ -365,10 +359,10 @@ public sealed partial class InstalledAppScanner2
                         }
                     }
 
-                    // An id ending in "Chocolatey" (10 letters) is cut by 8 characters before the
-                    // sibling-folder check; for "FooChocolatey" it looks for "FooChocola".
-                    if (displayId.EndsWith("Chocolatey", StringComparison.OrdinalIgnoreCase) &&
-                        Directory.Exists(Path.Combine(chocoLib, displayId.Substring(0, displayId.Length - 8))))
+                    // An id ending in "Chocolatey" is skipped when a folder named by what comes
+                    // before the suffix exists; for "FooChocolatey" it looks for "Foo".
+                    if (displayId.Length > 10 && displayId.EndsWith("Chocolatey", StringComparison.OrdinalIgnoreCase) &&
+                        Directory.Exists(Path.Combine(chocoLib, displayId.Substring(0, displayId.Length - 10))))
                         continue;
 
                     apps.Add(new InstalledApp

@@ -103,10 +103,10 @@ namespace Cleanup
             var services = after.ServiceNames.Except(before.ServiceNames, StringComparer.OrdinalIgnoreCase).OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList();
             var tasks = after.ScheduledTaskPaths.Except(before.ScheduledTaskPaths, StringComparer.OrdinalIgnoreCase).OrderBy(path => path, StringComparer.OrdinalIgnoreCase).ToList();
 
-            // The trailing separator is trimmed so the prefix test also matches the temp folder
-            // itself; it also matches any sibling whose name merely starts with the temp folder
-            // name.
-            var tempPath = Path.GetTempPath().TrimEnd('\\');
+            // The temp path ends with a separator; one is added to each path before the prefix
+            // test, so the temp folder itself matches and a sibling that merely starts with its
+            // name does not.
+            var tempPath = Path.GetTempPath();
             var files = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             if (etwCreatedFiles != null)
             {
@@ -115,7 +115,7 @@ namespace Cleanup
                     if (!string.IsNullOrWhiteSpace(rawFile))
                     {
                         var filePath = ProtectionChecker.NormalizePath(rawFile);
-                        if (!filePath.StartsWith(tempPath, StringComparison.OrdinalIgnoreCase))
+                        if (!(filePath + Path.DirectorySeparatorChar).StartsWith(tempPath, StringComparison.OrdinalIgnoreCase))
                         {
                             if (fileSystem == null || fileSystem.FileExists(filePath))
                             {
@@ -134,7 +134,7 @@ namespace Cleanup
                     if (!string.IsNullOrWhiteSpace(rawDirectory))
                     {
                         var directoryPath = ProtectionChecker.NormalizePath(rawDirectory);
-                        if (!directoryPath.StartsWith(tempPath, StringComparison.OrdinalIgnoreCase))
+                        if (!(directoryPath + Path.DirectorySeparatorChar).StartsWith(tempPath, StringComparison.OrdinalIgnoreCase))
                         {
                             if (fileSystem == null || fileSystem.DirectoryExists(directoryPath))
                             {

@@ -128,16 +128,14 @@ public static partial class UninstallResolver
             if (raw.StartsWith("MsiExec.exe", StringComparison.OrdinalIgnoreCase) || raw.StartsWith("msiexec.exe", StringComparison.OrdinalIgnoreCase))
             {
                 // The raw string is passed through cmd so its arguments keep their original
-                // quoting; this command is always flagged as not silent, even though /qn is
-                // appended.
-                return new UninstallCommand("cmd", $"/c {raw} /qn /norestart", false);
+                // quoting; /qn is appended only when silent.
+                return new UninstallCommand("cmd", silent ? $"/c {raw} /qn /norestart" : $"/c {raw}", silent);
             }
 
             if (app.Source == AppSource.Scoop)
             {
-                // For Scoop the whole uninstall string is taken as the package name given to
-                // scoop.
-                return new UninstallCommand("cmd", $"/c scoop uninstall {raw}", silent);
+                // For Scoop the uninstall string already is the whole scoop command.
+                return new UninstallCommand("cmd", $"/c {raw}", silent);
             }
 
             var (fileName, args) = SplitCommandLine(raw);
