@@ -98,7 +98,32 @@ public class RollbackTests
     }
 
     [Fact]
-    public void ReadValueAndRefresh_ExportAndImportEveryValueKind()
+    public void FileSystemService_EachMemberDoesWhatItsNameSays()
+    {
+        using var env = new TestEnvironment();
+        var fs = new FileSystemService();
+        string file = env.File("data/a.txt", "text");
+        string folder = Path.Combine(env.Root, "data", "sub");
+        fs.CreateDirectory(folder, false);
+        Assert.True(Directory.Exists(folder));
+        Assert.Equal([file], fs.EnumerateFiles(Path.Combine(env.Root, "data")));
+        Assert.Equal([folder], fs.EnumerateDirectories(Path.Combine(env.Root, "data")));
+        Assert.Equal("text", fs.ReadText(file));
+        Assert.Null(fs.ResolveShortcutTarget(file));
+        File.SetLastAccessTimeUtc(file, new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc));
+        Assert.NotEqual(2001, fs.GetCreationTime(file)!.Value.Year);
+
+        string copy = Path.Combine(folder, "b.txt");
+        fs.CopyFile(file, copy);
+        Assert.Equal(("text", true), (File.ReadAllText(copy), File.Exists(file)));
+        fs.DeleteFile(file);
+        Assert.False(File.Exists(file));
+        fs.DeleteDirectory(folder);
+        Assert.False(Directory.Exists(folder));
+    }
+
+    [Fact]
+    public void ExportKeyAndImportRegFile_EveryValueKind()
     {
         using var env = new TestEnvironment();
         var registry = new RegistryService();
@@ -113,14 +138,14 @@ public class RollbackTests
             key.SetValue("Binary", new byte[] { 0, 1, 254 }, RegistryValueKind.Binary);
         }
 
-        string exported = registry.ReadValue(RegistryHiveKind.CurrentUser, @"Software\Kinds")!;
+        string exported = registry.ExportKey(RegistryHiveKind.CurrentUser, @"Software\Kinds")!;
         string file = env.File("kinds.reg", exported);
         registry.DeleteKey(RegistryHiveKind.CurrentUser, @"Software\Kinds");
         Assert.Null(registry.ReadKeySnapshot(RegistryHiveKind.CurrentUser, @"Software\Kinds"));
-        Assert.Null(registry.ReadValue(RegistryHiveKind.CurrentUser, @"Software\Kinds"));
+        Assert.Null(registry.ExportKey(RegistryHiveKind.CurrentUser, @"Software\Kinds"));
         Assert.Empty(registry.EnumerateSubKeys(RegistryHiveKind.CurrentUser, @"Software\Kinds"));
 
-        registry.Refresh(file);
+        registry.ImportRegFile(file);
         var values = registry.ReadKeySnapshot(RegistryHiveKind.CurrentUser, @"Software\Kinds")!.Values;
         Assert.Equal("default", values[""]);
         Assert.Equal("C:\\a \"b\"", values["Quote \"and\" \\slash"]);

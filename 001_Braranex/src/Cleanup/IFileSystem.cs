@@ -29,6 +29,7 @@ namespace Cleanup
         void DeleteFile(string path);
         void MoveFile(string sourcePath, string destinationPath);
         void CopyFile(string sourcePath, string destinationPath);
+        void MoveDirectory(string sourcePath, string destinationPath);
         void DeleteDirectory(string path);
         /// <summary>
         /// The hidden flag lets a folder be created out of normal Explorer view.

@@ -166,7 +166,7 @@ public sealed class LeftoverScanner
                 continue;
             }
 
-            foreach (string directory in _platform.EnumerateFiles(root, StringTable.GetString258(), false))
+            foreach (string directory in _platform.EnumerateDirectories(root, StringTable.GetString258(), false))
             {
                 ct.ThrowIfCancellationRequested();
                 string name = Path.GetFileName(directory);
@@ -189,7 +189,7 @@ public sealed class LeftoverScanner
                     // Only one level of children is checked. Any child matching the app name marks
                     // the publisher folder as still hosting the app, and then the folder itself is
                     // not reported.
-                    foreach (string child in _platform.EnumerateFiles(directory, StringTable.GetString258(), false))
+                    foreach (string child in _platform.EnumerateDirectories(directory, StringTable.GetString258(), false))
                     {
                         string childName = Path.GetFileName(child);
                         if (NameMatches(childName, app.DisplayName, nameCandidates))
@@ -237,10 +237,10 @@ public sealed class LeftoverScanner
                 continue;
             }
 
-            foreach (string shortcut in _platform.EnumerateDirectories(root, StringTable.GetString266(), true))
+            foreach (string shortcut in _platform.EnumerateFiles(root, StringTable.GetString266(), true))
             {
                 ct.ThrowIfCancellationRequested();
-                string target = _platform.ReadText(shortcut);
+                string target = _platform.ResolveShortcutTarget(shortcut);
                 if (string.IsNullOrWhiteSpace(target))
                 {
                     continue;

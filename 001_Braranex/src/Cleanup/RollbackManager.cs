@@ -64,7 +64,7 @@ public sealed class RollbackManager
         string txId = $"{now:yyyyMMdd-HHmmss}-{Guid.NewGuid().ToString("N")[..8]}";
         string txDir = Path.Combine(quarantineRoot, txId);
         string backupDir = Path.Combine(txDir, "Backups");
-        fileSystem.DeleteFile(backupDir);
+        fileSystem.CreateDirectory(backupDir, false);
 
         string? restorePointDesc = null;
         string? registryBackupFile = null;
@@ -149,7 +149,7 @@ public sealed class RollbackManager
                             string backupDest = Path.Combine(backupDir, $"{index++}-{Path.GetFileName(leftover.TargetPath)}");
                             try
                             {
-                                fileSystem.CopyFile(leftover.TargetPath, backupDest);
+                                fileSystem.MoveDirectory(leftover.TargetPath, backupDest);
                                 quarantinedEntries.Add(new QuarantinedEntry
                                 {
                                     Kind = leftover.Kind,
@@ -180,7 +180,7 @@ public sealed class RollbackManager
                         if (RegistryService.TryParseKeyPath(leftover.TargetPath, out RegistryHiveKind regHive, out string regKey) &&
                             registryService.KeyExists(regHive, regKey, RegistryViewKind.Default))
                         {
-                            string? currentRegValue = registryService.ReadValue(regHive, regKey, RegistryViewKind.Default);
+                            string? currentRegValue = registryService.ExportKey(regHive, regKey, RegistryViewKind.Default);
                             if (!string.IsNullOrWhiteSpace(currentRegValue))
                             {
                                 // The snapshots are merged into one .reg text. Only the first
@@ -216,7 +216,7 @@ public sealed class RollbackManager
                             RegistryService.TryParseKeyPath(leftover.TargetPath, out RegistryHiveKind valHive, out string valKey) &&
                             registryService.KeyExists(valHive, valKey, RegistryViewKind.Default))
                         {
-                            string? currentRegValue = registryService.ReadValue(valHive, valKey, RegistryViewKind.Default);
+                            string? currentRegValue = registryService.ExportKey(valHive, valKey, RegistryViewKind.Default);
                             if (!string.IsNullOrWhiteSpace(currentRegValue))
                             {
                                 // Same merge rule as for keys: the header is kept only for the
@@ -224,7 +224,7 @@ public sealed class RollbackManager
                                 regBuilder.AppendLine(hasRegEntries ? string.Join('\n', currentRegValue.Split('\n').Skip(1)) : currentRegValue);
                                 hasRegEntries = true;
                             }
-                            registryService.WriteValue(valHive, valKey, leftover.ValueName, RegistryViewKind.Default);
+                            registryService.DeleteValue(valHive, valKey, leftover.ValueName, RegistryViewKind.Default);
                             quarantinedEntries.Add(new QuarantinedEntry
                             {
                                 Kind = leftover.Kind,
@@ -310,7 +310,7 @@ public sealed class RollbackManager
             throw new FileNotFoundException($"Rollback transaction '{transactionId}' not found.", txFilePath);
         }
 
-        string json = fileSystem.ResolveShortcutTarget(txFilePath);
+        string json = fileSystem.ReadText(txFilePath);
         RollbackTransaction transaction = JsonSerializer.Deserialize<RollbackTransaction>(json)
             ?? throw new InvalidOperationException("Transaction file is corrupted");
 
@@ -325,7 +325,7 @@ public sealed class RollbackManager
             try
             {
                 // A failed registry restore is recorded but does not stop the file restore below.
-                registryService.Refresh(transaction.RegistryBackupFile);
+                registryService.ImportRegFile(transaction.RegistryBackupFile);
             }
             catch (Exception exception)
             {
@@ -352,7 +352,7 @@ public sealed class RollbackManager
                     }
                     else if (entry.Kind == LeftoverKind.Directory && fileSystem.DirectoryExists(entry.QuarantinedPath))
                     {
-                        fileSystem.CopyFile(entry.QuarantinedPath, entry.OriginalPath);
+                        fileSystem.MoveDirectory(entry.QuarantinedPath, entry.OriginalPath);
                     }
                 }
                 catch (Exception exception)
@@ -386,14 +386,14 @@ public sealed class RollbackManager
             return transactions;
         }
 
-        foreach (string subDir in fileSystem.EnumerateFiles(quarantineRoot, StringTable.GetString258(), false))
+        foreach (string subDir in fileSystem.EnumerateDirectories(quarantineRoot, StringTable.GetString258(), false))
         {
             string txFile = Path.Combine(subDir, Branding.TransactionFileName);
             if (fileSystem.FileExists(txFile))
             {
                 try
                 {
-                    string json = fileSystem.ResolveShortcutTarget(txFile);
+                    string json = fileSystem.ReadText(txFile);
                     RollbackTransaction? tx = JsonSerializer.Deserialize<RollbackTransaction>(json);
                     if (tx is not null)
                     {
@@ -419,7 +419,7 @@ public sealed class RollbackManager
         // An unknown ID does nothing.
         if (fileSystem.DirectoryExists(txDir))
         {
-            fileSystem.CreateDirectory(txDir, true);
+            fileSystem.DeleteDirectory(txDir);
         }
     }
 }

@@ -28,7 +28,7 @@ public sealed class FileSystemService : IFileSystem
                 RecurseSubdirectories = recursive,
                 AttributesToSkip = FileAttributes.ReparsePoint
             };
-            return Directory.EnumerateDirectories(path, searchPattern, options).ToList();
+            return Directory.EnumerateFiles(path, searchPattern, options).ToList();
         }
         catch
         {
@@ -51,7 +51,7 @@ public sealed class FileSystemService : IFileSystem
                 RecurseSubdirectories = recursive,
                 AttributesToSkip = FileAttributes.ReparsePoint
             };
-            return Directory.EnumerateFiles(path, searchPattern, options).ToList();
+            return Directory.EnumerateDirectories(path, searchPattern, options).ToList();
         }
         catch
         {
@@ -149,12 +149,12 @@ public sealed class FileSystemService : IFileSystem
         {
             if (File.Exists(path))
             {
-                return new DateTimeOffset(File.GetLastAccessTimeUtc(path), TimeSpan.Zero);
+                return new DateTimeOffset(File.GetCreationTimeUtc(path), TimeSpan.Zero);
             }
 
             if (Directory.Exists(path))
             {
-                return new DateTimeOffset(Directory.GetLastAccessTimeUtc(path), TimeSpan.Zero);
+                return new DateTimeOffset(Directory.GetCreationTimeUtc(path), TimeSpan.Zero);
             }
         }
         catch
@@ -164,9 +164,13 @@ public sealed class FileSystemService : IFileSystem
         return null;
     }
 
-    public void DeleteFile(string path)
+    public void CreateDirectory(string path, bool hidden)
     {
-        Directory.CreateDirectory(path);
+        var directory = Directory.CreateDirectory(path);
+        if (hidden)
+        {
+            directory.Attributes |= FileAttributes.Hidden;
+        }
     }
 
     public void MoveFile(string sourcePath, string destinationPath)
@@ -183,6 +187,17 @@ public sealed class FileSystemService : IFileSystem
     }
 
     public void CopyFile(string sourcePath, string destinationPath)
+    {
+        var dir = Path.GetDirectoryName(destinationPath);
+        if (!string.IsNullOrEmpty(dir))
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        File.Copy(sourcePath, destinationPath, overwrite: true);
+    }
+
+    public void MoveDirectory(string sourcePath, string destinationPath)
     {
         var dir = Path.GetDirectoryName(destinationPath);
         if (!string.IsNullOrEmpty(dir))
@@ -223,7 +238,7 @@ public sealed class FileSystemService : IFileSystem
         }
     }
 
-    public void DeleteDirectory(string path)
+    public void DeleteFile(string path)
     {
         if (!File.Exists(path))
         {
@@ -234,17 +249,17 @@ public sealed class FileSystemService : IFileSystem
         File.Delete(path);
     }
 
-    public void CreateDirectory(string path, bool recursive)
+    public void DeleteDirectory(string path)
     {
         if (!Directory.Exists(path))
         {
             return;
         }
 
-        Directory.Delete(path, recursive);
+        Directory.Delete(path, recursive: true);
     }
 
-    public string? ResolveShortcutTarget(string path)
+    public string? ReadText(string path)
     {
         return File.ReadAllText(path, Encoding.UTF8);
     }
@@ -269,7 +284,7 @@ public sealed class FileSystemService : IFileSystem
         return !string.IsNullOrWhiteSpace(path) ? path : null;
     }
 
-    public string? ReadText(string shortcutPath)
+    public string? ResolveShortcutTarget(string shortcutPath)
     {
         if (!File.Exists(shortcutPath))
         {

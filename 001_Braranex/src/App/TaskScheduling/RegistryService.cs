@@ -6,9 +6,9 @@ using Microsoft.Win32;
 namespace App.TaskScheduling;
 
 /// <summary>
-/// IRegistryAccess over Microsoft.Win32. As with FileSystemService, the callers decide what a
-/// member does: ReadValue exports a key with its values and subkeys as .reg text (header line
-/// first), WriteValue removes one value, and Refresh imports a .reg file.
+/// IRegistryAccess over Microsoft.Win32: ExportKey writes a key with its values and subkeys as
+/// .reg text (header line first), DeleteValue removes one value, and ImportRegFile imports a .reg
+/// file.
 /// </summary>
 public sealed class RegistryService : IRegistryAccess
 {
@@ -68,18 +68,18 @@ public sealed class RegistryService : IRegistryAccess
     }
 
     /// <summary>
-    /// Removes the value named <paramref name="value"/> from the key.
+    /// Removes the value named <paramref name="valueName"/> from the key.
     /// </summary>
-    public void WriteValue(RegistryHiveKind hiveKind, string path, string value, RegistryViewKind view = RegistryViewKind.Default)
+    public void DeleteValue(RegistryHiveKind hiveKind, string path, string valueName, RegistryViewKind view = RegistryViewKind.Default)
     {
         using var key = Open(hiveKind, path, view, writable: true);
-        key?.DeleteValue(value, false);
+        key?.DeleteValue(valueName, false);
     }
 
     /// <summary>
     /// Exports the key, its values and its subkeys as .reg text; null when the key does not exist.
     /// </summary>
-    public string? ReadValue(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default)
+    public string? ExportKey(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default)
     {
         using var key = Open(hiveKind, path, view);
         if (key is null)
@@ -93,14 +93,14 @@ public sealed class RegistryService : IRegistryAccess
     }
 
     /// <summary>
-    /// Imports a .reg file as ReadValue writes it: every key is created and its values set again.
+    /// Imports a .reg file as ExportKey writes it: every key is created and its values set again.
     /// </summary>
-    public void Refresh(string keyPath)
+    public void ImportRegFile(string regFilePath)
     {
         RegistryKey? key = null;
         try
         {
-            foreach (string rawLine in File.ReadAllLines(keyPath))
+            foreach (string rawLine in File.ReadAllLines(regFilePath))
             {
                 string line = rawLine.Trim();
                 if (line.StartsWith('[') && line.EndsWith(']'))

@@ -43,9 +43,9 @@ namespace Cleanup
         bool KeyExists(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default);
         void DeleteKey(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default);
         
-        void WriteValue(RegistryHiveKind hiveKind, string path, string value, RegistryViewKind view = RegistryViewKind.Default);
-        string? ReadValue(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default);
+        void DeleteValue(RegistryHiveKind hiveKind, string path, string valueName, RegistryViewKind view = RegistryViewKind.Default);
+        string? ExportKey(RegistryHiveKind hiveKind, string path, RegistryViewKind view = RegistryViewKind.Default);
 
-        void Refresh(string keyPath);
+        void ImportRegFile(string regFilePath);
     }
 }
