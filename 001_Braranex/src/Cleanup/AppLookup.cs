@@ -169,8 +169,9 @@ return parentMatch;
 }
 }
 
-// Hints shorter than three characters would match too many display names.
-if (string.IsNullOrWhiteSpace(uninstallHint) || uninstallHint.Length < 3)
+// Hint names (without folder and extension) shorter than three characters would match too many
+// display names.
+if (string.IsNullOrWhiteSpace(uninstallHint) || Path.GetFileNameWithoutExtension(uninstallHint).Length < 3)
 {
 return null;
 }
