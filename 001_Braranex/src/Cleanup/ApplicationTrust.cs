@@ -31,6 +31,12 @@ public static class ApplicationTrust
         try
         {
             using var certificate = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
+            using var chain = new X509Chain();
+            if (!chain.Build(certificate))
+            {
+                // An embedded certificate that is self-signed, expired, revoked or untrusted is not a verified signature.
+                return new BinaryTrustInfo(app.Id, app.DisplayName, path, BinaryTrustStatus.Unsigned, null, null, sha256, StringTable.GetString220());
+            }
             var subject = certificate.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
             if (string.IsNullOrWhiteSpace(subject))
             {
