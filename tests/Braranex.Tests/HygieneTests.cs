@@ -76,6 +76,8 @@ public class HygieneTests
             IsEnabled = true, RegistryKeyPath = @"HKCU\" + runKey, ValueName = "ContosoAgent"
         };
         Assert.False(service.DeleteStartupEntry(registryEntry with { IsProtected = true }).Succeeded);
+        var otherKey = service.SetStartupEntryEnabled(registryEntry with { RegistryKeyPath = @"HKCU\Software\Microsoft\Windows\CurrentVersion\RunOnce" }, false);
+        Assert.Equal((false, "This startup entry can't be enabled or disabled; delete it instead."), (otherKey.Succeeded, otherKey.Error));
         Assert.True(service.DeleteStartupEntry(registryEntry).Succeeded);
         Assert.Empty(Registry.CurrentUser.OpenSubKey(runKey)!.GetValueNames());
         Assert.False(service.DeleteStartupEntry(registryEntry with { RegistryKeyPath = @"HKU\S-1-5-18\" + runKey }).Succeeded);

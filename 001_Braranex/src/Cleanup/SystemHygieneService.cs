@@ -160,6 +160,9 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
             if (string.IsNullOrWhiteSpace(entry.ValueName)) return new SystemHygieneActionResult { Succeeded = false, Error = "Registry key value name is missing." };
             
             var hive = entry.Scope == "HKLM" ? Registry.LocalMachine : Registry.CurrentUser;
+            // The listing reads an approved key for the current user's Run key only; the user's
+            // other run key has none, so nothing written here would change its state.
+            if (entry.Scope == "HKCU" && !string.Equals(entry.RegistryKeyPath, @"HKCU\Software\Microsoft\Windows\CurrentVersion\Run", StringComparison.OrdinalIgnoreCase)) return new SystemHygieneActionResult { Succeeded = false, Error = "This startup entry can't be enabled or disabled; delete it instead." };
             // The approved key is picked by testing the entry's key path for a substring. Any path
             // that doesn't contain it falls back to the HKCU-style
             // "Software\...\StartupApproved\Run" path, opened under the entry's own hive.
