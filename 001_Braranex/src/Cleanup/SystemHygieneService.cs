@@ -219,14 +219,14 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
         try
         {
             // The query reads stdout only. Stderr is redirected but never read, and any failure
-            // returns an empty list.
+            // other than cancellation returns an empty list.
             using var process = System.Diagnostics.Process.Start(new ProcessStartInfo { FileName = "schtasks", Arguments = "/query /v /fo csv", RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true, StandardOutputEncoding = Encoding.UTF8 });
             if (process is null) return Array.Empty<ManagedScheduledTask>();
             var output = await process.StandardOutput.ReadToEndAsync(cancellationToken);
             await process.WaitForExitAsync(cancellationToken);
             return ParseScheduledTasks(output, showProtected);
         }
-        catch { return Array.Empty<ManagedScheduledTask>(); }
+        catch (Exception ex) when (ex is not OperationCanceledException) { return Array.Empty<ManagedScheduledTask>(); }
     }
 
     public static IReadOnlyList<ManagedScheduledTask> ParseScheduledTasks(string csv, bool showProtected)
