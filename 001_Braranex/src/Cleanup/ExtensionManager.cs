@@ -525,7 +525,7 @@ public sealed class ExtensionManager
                     catch
                     {
                         // Fallback to straight deletion
-                        try { Directory.Delete(pathToMove, true); } catch { }
+                        try { Directory.Delete(pathToMove, true); } catch { return false; }
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(extension.InstallPath) && File.Exists(extension.InstallPath))
@@ -536,7 +536,7 @@ public sealed class ExtensionManager
                         File.Copy(extension.InstallPath, backupInstallSubFile, true);
                         File.Delete(extension.InstallPath);
                     }
-                    catch { }
+                    catch { return false; }
                 }
 
                 // 2. Backup/Move Local Extension Settings (only for Chromium extensions)
@@ -548,11 +548,11 @@ public sealed class ExtensionManager
                         CopyDirectory(extension.DataPath, backupDataDir);
                         Directory.Delete(extension.DataPath, true);
                     }
-                    catch { }
+                    catch { return false; }
                 }
 
-                // Reports true whenever the backup folder was created, even if the inner copy or
-                // delete steps failed and were swallowed.
+                // Reports true only when the steps above went through; a failed delete, or a
+                // failed copy of a packed file or of the data folder, returned false.
                 return true;
             }
             catch
