@@ -212,13 +212,13 @@ public sealed class ExtensionManager
         }
 
         // Strips the six-character "__MSG_" prefix and the trailing "__"; for example
-        // "__MSG_appName__" gives "appName". If no translation is found, this bare key is returned
-        // as the name.
+        // "__MSG_appName__" gives "appName". If no translation is found, the value is returned
+        // unchanged, still in __MSG_ form.
         string rawKey = value[6..^2];
         string localesRoot = Path.Combine(extensionPath, "_locales");
         if (!Directory.Exists(localesRoot))
         {
-            return rawKey;
+            return value;
         }
 
         var localeTags = new List<string>();
@@ -271,7 +271,7 @@ public sealed class ExtensionManager
             // Ignore malformed locale files
         }
 
-        return rawKey;
+        return value;
     }
 
     private static string? TryReadLocalizedValue(string messagesPath, string key)
