@@ -212,13 +212,13 @@ public sealed class ExtensionManager
         }
 
         // Strips the six-character "__MSG_" prefix and the trailing "__"; for example
-        // "__MSG_appName__" gives "appName". If no translation is found, this bare key is returned
-        // as the name.
+        // "__MSG_appName__" gives "appName". If no translation is found, the value is returned
+        // unchanged, still in __MSG_ form.
         string rawKey = value[6..^2];
         string localesRoot = Path.Combine(extensionPath, "_locales");
         if (!Directory.Exists(localesRoot))
         {
-            return rawKey;
+            return value;
         }
 
         var localeTags = new List<string>();
@@ -271,7 +271,7 @@ public sealed class ExtensionManager
             // Ignore malformed locale files
         }
 
-        return rawKey;
+        return value;
     }
 
     private static string? TryReadLocalizedValue(string messagesPath, string key)
@@ -525,7 +525,7 @@ public sealed class ExtensionManager
                     catch
                     {
                         // Fallback to straight deletion
-                        try { Directory.Delete(pathToMove, true); } catch { }
+                        try { Directory.Delete(pathToMove, true); } catch { return false; }
                     }
                 }
                 else if (!string.IsNullOrWhiteSpace(extension.InstallPath) && File.Exists(extension.InstallPath))
@@ -536,7 +536,7 @@ public sealed class ExtensionManager
                         File.Copy(extension.InstallPath, backupInstallSubFile, true);
                         File.Delete(extension.InstallPath);
                     }
-                    catch { }
+                    catch { return false; }
                 }
 
                 // 2. Backup/Move Local Extension Settings (only for Chromium extensions)
@@ -548,11 +548,11 @@ public sealed class ExtensionManager
                         CopyDirectory(extension.DataPath, backupDataDir);
                         Directory.Delete(extension.DataPath, true);
                     }
-                    catch { }
+                    catch { return false; }
                 }
 
-                // Reports true whenever the backup folder was created, even if the inner copy or
-                // delete steps failed and were swallowed.
+                // Reports true only when the steps above went through; a failed delete, or a
+                // failed copy of a packed file or of the data folder, returned false.
                 return true;
             }
             catch
