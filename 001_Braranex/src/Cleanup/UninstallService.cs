@@ -114,10 +114,11 @@ public sealed class UninstallService
             var leftoversCleaned = 0;
             string? transId = null;
 
-            if (options.AutoCleanSafeLeftovers)
+            if (options.AutoCleanSafeLeftovers && runResult.Succeeded)
             {
-                // Only the Safe tier is cleaned automatically; other tiers are counted in
-                // LeftoversCount but left in place.
+                // Only the Safe tier is cleaned automatically, and only once the native uninstaller
+                // succeeded, since after a failed or aborted run the program is still installed;
+                // other tiers are counted in LeftoversCount but left in place.
                 var safeLeftovers = leftovers.Where(l => l.Risk == RiskTier.Safe).ToList();
                 if (safeLeftovers.Count > 0)
                 {
@@ -148,8 +149,8 @@ public sealed class UninstallService
                             }
                         });
 
-                    // Stays null when auto-clean is off or no Safe leftovers exist, so the outcome
-                    // then has no rollback transaction.
+                    // Stays null when auto-clean is off, the native uninstaller failed or no Safe
+                    // leftovers exist, so the outcome then has no rollback transaction.
                     transId = rollbackTransaction.TransactionId;
                     leftoversCleaned = rollbackTransaction.Entries.Count;
                     if (rollbackTransaction.Status == TransactionStatus.CompletedRebootRequired)
