@@ -21,10 +21,11 @@ public class RecorderAndUpdateTests
         string temp = env.File("tmp/setup.tmp", "x");
         string sibling = Path.GetDirectoryName(env.File("tmpSibling/a.txt", "x"))!;
 
+        // The traced keys SOFTWARE and Old existed before the install, as the before snapshot shows.
         var manifest = UninstallRecorder.BuildManifest(before, after, "Contoso", "Contoso Ltd", "/setup.exe",
             [" \"" + kept + "\" ", temp, Path.Combine(env.Root, "Contoso", "deleted.dll")],
             [Path.Combine(env.Root, "Contoso") + "/", Path.Combine(env.Root, "tmp"), sibling],
-            [@"HKEY_LOCAL_MACHINE\SOFTWARE\Contoso", @"HKLM\software\contoso", @"HKEY_CURRENT_USER\Software\Contoso"],
+            [@"HKEY_LOCAL_MACHINE\SOFTWARE\Contoso", @"HKLM\software\contoso", @"HKEY_CURRENT_USER\Software\Contoso", @"HKEY_LOCAL_MACHINE\SOFTWARE", $@"HKLM\{uninstall}\old"],
             new FileSystemService());
 
         Assert.Equal([@"HKCU\Software\Contoso", @"HKLM\SOFTWARE\Contoso", $@"HKLM\{uninstall}\Contoso"], manifest.CreatedRegistryKeys);

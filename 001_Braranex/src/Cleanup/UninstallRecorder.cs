@@ -62,7 +62,8 @@ namespace Cleanup
 
         /// <summary>
         /// Builds a manifest from the snapshot diff plus the traced paths. Only additions are
-        /// recorded; keys removed during install are ignored. Paths under the temp folder are
+        /// recorded; keys removed during install are ignored, and so are traced keys the before
+        /// snapshot shows to have existed already. Paths under the temp folder are
         /// dropped, and when a file system is given, traced paths that no longer exist are dropped,
         /// which removes files the installer created and deleted again.
         /// </summary>
@@ -91,11 +92,18 @@ namespace Cleanup
 
             if (etwCreatedRegistryKeys != null)
             {
+                // A traced key that the before snapshot holds, or that lies above one of its keys,
+                // existed before the install and was only opened by a create call.
+                var existingKeys = before.UninstallRegistryKeys.Select(key => key.Split('|', 3)).Where(parts => parts.Length == 3).Select(parts => $"{parts[0]}\\{parts[2]}\\").ToList();
                 foreach (var keyPath in etwCreatedRegistryKeys)
                 {
                     if (!string.IsNullOrWhiteSpace(keyPath))
                     {
-                        registryKeys.Add(ProtectionChecker.ExpandPathAlias(keyPath));
+                        var expandedKey = ProtectionChecker.ExpandPathAlias(keyPath);
+                        if (!existingKeys.Any(existingKey => existingKey.StartsWith(expandedKey + "\\", StringComparison.OrdinalIgnoreCase)))
+                        {
+                            registryKeys.Add(expandedKey);
+                        }
                     }
                 }
             }
