@@ -337,11 +337,12 @@ namespace Cleanup
                 {
                     if (!processIds.ContainsKey(createEvent.ProcessID)) return;
                     if (string.IsNullOrWhiteSpace(createEvent.FileName)) return;
+                    // The event fires on open as well as create; a disposition that only opens or
+                    // truncates an existing path never creates it, so that path is not recorded.
+                    if (createEvent.CreateDisposition == CreateDisposition.OPEN_EXISTING || createEvent.CreateDisposition == CreateDisposition.TRUNCATE_EXISTING) return;
 
                     // Bit 0x00000001 of the create options marks a directory open or create; every
-                    // other create is counted as a file. The event fires on open as well as
-                    // create, so both sets can hold existing paths, which BuildManifest filters by
-                    // existence.
+                    // other create is counted as a file.
                     if (((int)createEvent.CreateOptions & 0x00000001) != 0)
                     {
                         createdDirectories.TryAdd(createEvent.FileName, 0);
