@@ -26,6 +26,11 @@ public class UninstallTests
         Assert.True(innoResult.UsedSilentMode);
         Assert.Equal("/LOG /VERYSILENT /SUPPRESSMSGBOXES /NORESTART", File.ReadAllText(log).Trim());
 
+        // An unquoted path holding a space is cut where it names the uninstaller, not at the space.
+        string nsis = env.Script("Program Files/Contoso/uninst.exe", $"echo \"$@\" > '{log}'");
+        Assert.True((await uninstaller.UninstallAsync(Nsis() with { UninstallString = $"{nsis} /LOG" }, silent: true)).Succeeded);
+        Assert.Equal("/LOG /S", File.ReadAllText(log).Trim());
+
         // An MSI app is removed by product code through msiexec.exe.
         using (var key = Registry.LocalMachine.CreateSubKey($@"{Constants.UninstallRegistryRoot}\{ProductCode}", true))
         {

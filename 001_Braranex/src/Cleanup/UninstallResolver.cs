@@ -211,11 +211,22 @@ public static partial class UninstallResolver
             return (exeMatch.Groups[1].Value.Trim(), exeMatch.Groups[2].Value.Trim());
         }
 
-        // Last resort: a space inside an unquoted path breaks it at the first space.
+        // Last resort: as Windows does with an unquoted path, the shortest prefix ending at a space
+        // or at the end that names an existing file is the program; without one it breaks at the
+        // first space.
         var firstSpace = value.IndexOf(' ');
         if (firstSpace < 0)
         {
             return (value, string.Empty);
+        }
+
+        var padded = value + " ";
+        for (var space = firstSpace; space > 0; space = padded.IndexOf(' ', space + 1))
+        {
+            if (File.Exists(padded[..space]))
+            {
+                return (padded[..space].Trim(), padded[(space + 1)..].Trim());
+            }
         }
 
         return (value[..firstSpace].Trim(), value[(firstSpace + 1)..].Trim());
