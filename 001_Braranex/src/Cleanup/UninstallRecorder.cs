@@ -62,7 +62,8 @@ namespace Cleanup
 
         /// <summary>
         /// Builds a manifest from the snapshot diff plus the traced paths. Only additions are
-        /// recorded; keys removed during install are ignored. Paths under the temp folder are
+        /// recorded; keys removed during install are ignored, and so are traced keys the before
+        /// snapshot shows to have existed already. Paths under the temp folder are
         /// dropped, and when a file system is given, traced paths that no longer exist are dropped,
         /// which removes files the installer created and deleted again.
         /// </summary>
@@ -91,11 +92,18 @@ namespace Cleanup
 
             if (etwCreatedRegistryKeys != null)
             {
+                // A traced key that the before snapshot holds, or that lies above one of its keys,
+                // existed before the install and was only opened by a create call.
+                var existingKeys = before.UninstallRegistryKeys.Select(key => key.Split('|', 3)).Where(parts => parts.Length == 3).Select(parts => $"{parts[0]}\\{parts[2]}\\").ToList();
                 foreach (var keyPath in etwCreatedRegistryKeys)
                 {
                     if (!string.IsNullOrWhiteSpace(keyPath))
                     {
-                        registryKeys.Add(ProtectionChecker.ExpandPathAlias(keyPath));
+                        var expandedKey = ProtectionChecker.ExpandPathAlias(keyPath);
+                        if (!existingKeys.Any(existingKey => existingKey.StartsWith(expandedKey + "\\", StringComparison.OrdinalIgnoreCase)))
+                        {
+                            registryKeys.Add(expandedKey);
+                        }
                     }
                 }
             }
@@ -329,11 +337,12 @@ namespace Cleanup
                 {
                     if (!processIds.ContainsKey(createEvent.ProcessID)) return;
                     if (string.IsNullOrWhiteSpace(createEvent.FileName)) return;
+                    // The event fires on open as well as create; a disposition that only opens or
+                    // truncates an existing path never creates it, so that path is not recorded.
+                    if (createEvent.CreateDisposition == CreateDisposition.OPEN_EXISTING || createEvent.CreateDisposition == CreateDisposition.TRUNCATE_EXISTING) return;
 
                     // Bit 0x00000001 of the create options marks a directory open or create; every
-                    // other create is counted as a file. The event fires on open as well as
-                    // create, so both sets can hold existing paths, which BuildManifest filters by
-                    // existence.
+                    // other create is counted as a file.
                     if (((int)createEvent.CreateOptions & 0x00000001) != 0)
                     {
                         createdDirectories.TryAdd(createEvent.FileName, 0);
