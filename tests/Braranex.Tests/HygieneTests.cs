@@ -115,6 +115,7 @@ public class HygieneTests
         Assert.True(service.SetContextMenuEntryEnabled(entry, false).Succeeded);
         Assert.NotNull(Registry.CurrentUser.OpenSubKey(verbPath)!.GetValue("LegacyDisable"));
         Assert.False(service.SetContextMenuEntryEnabled(entry with { IsProtected = true }, false).Succeeded);
+        Assert.False(service.SetContextMenuEntryEnabled(entry with { HandlerType = "ContextMenuHandler" }, false).Succeeded);
         Assert.True(service.SetContextMenuEntryEnabled(entry, true).Succeeded);
         Assert.Null(Registry.CurrentUser.OpenSubKey(verbPath)!.GetValue("LegacyDisable"));
         Assert.False(service.SetContextMenuEntryEnabled(entry with { RegistryPath = @"HKCU\Software\Classes\*\shell\Missing" }, false).Succeeded);

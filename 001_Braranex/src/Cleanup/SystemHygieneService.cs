@@ -413,6 +413,8 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
     public SystemHygieneActionResult SetContextMenuEntryEnabled(ContextMenuEntry entry, bool enable)
     {
         if (entry.IsProtected && !enable) return new SystemHygieneActionResult { Succeeded = false, Error = "Core context menu handlers cannot be disabled." };
+        // LegacyDisable only hides shell verbs; a handler of the other type would stay active.
+        if (entry.HandlerType != "Shell" && !enable) return new SystemHygieneActionResult { Succeeded = false, Error = "This context menu handler can't be disabled; delete it instead." };
         try
         {
             var (hive, subPath) = ParseBaseKey(entry.RegistryPath);
