@@ -139,17 +139,17 @@ public sealed class ExtensionManager
                 {
                     string rawManifest = File.ReadAllText(manifestPath);
                     using var doc = JsonDocument.Parse(rawManifest);
-                    var root2 = doc.RootElement;
+                    var manifestRoot = doc.RootElement;
 
-                    string resolvedName = root2.TryGetProperty("name", out var n) ? n.GetString() ?? extensionId : extensionId;
-                    string resolvedVersion = root2.TryGetProperty("version", out var v) ? v.GetString() ?? latestVersionDir.Name : latestVersionDir.Name;
-                    string resolvedDescription = root2.TryGetProperty("description", out var d) ? d.GetString() ?? string.Empty : string.Empty;
+                    string resolvedName = manifestRoot.TryGetProperty("name", out var n) ? n.GetString() ?? extensionId : extensionId;
+                    string resolvedVersion = manifestRoot.TryGetProperty("version", out var v) ? v.GetString() ?? latestVersionDir.Name : latestVersionDir.Name;
+                    string resolvedDescription = manifestRoot.TryGetProperty("description", out var d) ? d.GetString() ?? string.Empty : string.Empty;
 
-                    string? defaultLocale = root2.TryGetProperty(StringTable.GetString600(), out var locale) ? locale.GetString() : null;
+                    string? defaultLocale = manifestRoot.TryGetProperty(StringTable.GetString600(), out var locale) ? locale.GetString() : null;
 
-                    string resolvedName2 = ResolveChromiumLocalizedString(latestVersionDir.FullName, resolvedName, defaultLocale);
-                    string resolvedDescription2 = ResolveChromiumLocalizedString(latestVersionDir.FullName, resolvedDescription, defaultLocale);
-                    string? iconBase64 = ResolveChromiumIconBase64(latestVersionDir.FullName, root2);
+                    string localizedName = ResolveChromiumLocalizedString(latestVersionDir.FullName, resolvedName, defaultLocale);
+                    string localizedDescription = ResolveChromiumLocalizedString(latestVersionDir.FullName, resolvedDescription, defaultLocale);
+                    string? iconBase64 = ResolveChromiumIconBase64(latestVersionDir.FullName, manifestRoot);
 
                     long estimatedSize = 0;
                     try
@@ -168,8 +168,8 @@ public sealed class ExtensionManager
                     // after localization, marks the entry as system or built-in. The second
                     // StartsWith test is already covered by the first.
                     bool isSystem = extensionId.Length != 32 || 
-                                    resolvedName2.StartsWith("__MSG_") ||
-                                    resolvedName2.StartsWith("__MSG_messages_");
+                                    localizedName.StartsWith("__MSG_") ||
+                                    localizedName.StartsWith("__MSG_messages_");
 
                     extensions.Add(new BrowserExtension
                     {
@@ -179,9 +179,9 @@ public sealed class ExtensionManager
                         BrowserKey = browserKey,
                         ProfileName = profileDir.Name,
                         ProfilePath = profileDir.FullName,
-                        Name = resolvedName2,
+                        Name = localizedName,
                         Version = resolvedVersion,
-                        Description = resolvedDescription2,
+                        Description = localizedDescription,
                         IconBase64 = iconBase64,
                         InstallPath = latestVersionDir.FullName,
                         DataPath = Directory.Exists(possibleDataPath) ? possibleDataPath : null,
@@ -493,11 +493,9 @@ public sealed class ExtensionManager
             try
             {
                 string localApp = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string braranex = @"Braranex";
-                string cleanup = "CleanupBackup";
                 // A millisecond UTC timestamp in the folder name keeps repeated backups of the
                 // same extension apart.
-                string extensionDir = Path.Combine(localApp, braranex, cleanup, $"{StringTable.GetString966()}{extension.BrowserKey}_{extension.ExtensionId}_{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}");
+                string extensionDir = Path.Combine(localApp, Branding.ProductName, "CleanupBackup", $"{StringTable.GetString966()}{extension.BrowserKey}_{extension.ExtensionId}_{DateTimeOffset.UtcNow:yyyyMMddHHmmssfff}");
                 Directory.CreateDirectory(extensionDir);
 
                 // 1. Move to snapshot backup folder
