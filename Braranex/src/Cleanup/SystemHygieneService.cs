@@ -351,7 +351,7 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
     public IReadOnlyList<ContextMenuEntry> GetContextMenuEntries()
     {
         var entries = new List<ContextMenuEntry>();
-        var locations = new[]
+        var locations = new (RegistryKey Hive, string HiveName, string KeyPath, string Scope, string HandlerType)[]
         {
             (Registry.CurrentUser, "HKCU", @"Software\Classes\*\shell", "File", "Shell"),
             (Registry.LocalMachine, "HKLM", @"SOFTWARE\Classes\*\shell", "File", "Shell"),
@@ -367,7 +367,7 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
         {
             try
             {
-                using var rootKey = loc.Item1.OpenSubKey(loc.Item3, false);
+                using var rootKey = loc.Hive.OpenSubKey(loc.KeyPath, false);
                 if (rootKey == null) continue;
 
                 foreach (var subKeyName in rootKey.GetSubKeyNames())
@@ -379,7 +379,7 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
                     string? commandVal = null;
                     // "Shell" verbs keep their command in a "command" subkey. The other handler
                     // type stores it in the item key's default value and gets no executable check.
-                    if (loc.Item5 == "Shell")
+                    if (loc.HandlerType == "Shell")
                     {
                         using var cmdKey = itemKey.OpenSubKey("command", false);
                         commandVal = cmdKey?.GetValue(null)?.ToString();
@@ -395,14 +395,14 @@ public sealed class SystemHygieneService : IScheduledTaskCatalog
                     // Captions that begin with '@' (resource references) or '{' (CLSIDs) aren't
                     // readable labels, so the subkey name is shown instead.
                     if (caption.StartsWith('@') || caption.StartsWith('{')) caption = subKeyName;
-                    var exePath = loc.Item5 == "Shell" ? ExtractExecutablePath(commandVal) : null;
+                    var exePath = loc.HandlerType == "Shell" ? ExtractExecutablePath(commandVal) : null;
                     var targetMissing = !string.IsNullOrEmpty(exePath) && !File.Exists(exePath);
                     // Protection comes from the fixed name set or from a target under
                     // C:\Windows\System32. That literal drive prefix is not resolved against the
                     // actual Windows folder.
                     var isProtected = CoreShellExtensions.Contains(subKeyName) || (exePath?.StartsWith(@"C:\Windows\System32", StringComparison.OrdinalIgnoreCase) == true);
 
-                    entries.Add(new ContextMenuEntry { Id = $"{loc.Item2}\\{loc.Item3}\\{subKeyName}", Name = caption.Trim(), TargetScope = loc.Item4, RegistryPath = $"{loc.Item2}\\{loc.Item3}\\{subKeyName}", Command = commandVal, HandlerType = loc.Item5, IsEnabled = !isDisabled, IsProtected = isProtected, TargetMissing = targetMissing });
+                    entries.Add(new ContextMenuEntry { Id = $"{loc.HiveName}\\{loc.KeyPath}\\{subKeyName}", Name = caption.Trim(), TargetScope = loc.Scope, RegistryPath = $"{loc.HiveName}\\{loc.KeyPath}\\{subKeyName}", Command = commandVal, HandlerType = loc.HandlerType, IsEnabled = !isDisabled, IsProtected = isProtected, TargetMissing = targetMissing });
                 }
             }
             catch { }

@@ -41,15 +41,13 @@ namespace Cleanup
         public Braranex.Core.Monitor.InstallSnapshot TakeSnapshot()
         {
             var uninstallKeys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var location in new[]
+            foreach (var (hive, view) in new[]
             {
                 (RegistryHiveKind.LocalMachine, RegistryViewKind.Registry64),
                 (RegistryHiveKind.LocalMachine, RegistryViewKind.Registry32),
                 (RegistryHiveKind.CurrentUser, RegistryViewKind.Default)
             })
             {
-                var hive = location.Item1;
-                var view = location.Item2;
                 foreach (var subKey in _registry.EnumerateSubKeys(hive, Constants.UninstallRegistryRoot, view))
                 {
                     uninstallKeys.Add($"{RegistryKeySnapshot.HivePrefix(hive)}|{view}|{Constants.UninstallRegistryRoot}\\{subKey}");
@@ -327,7 +325,8 @@ namespace Cleanup
                 {
                     // Process membership is transitive: a process is tracked if its parent is
                     // tracked, so grandchildren of the installer are followed too. A child started
-                    // before its parent id was added (for example before line 178 runs) is missed.
+                    // before its parent id was added (for example before the installer's own id is
+                    // added) is missed.
                     if (processIds.ContainsKey(processEvent.ParentID) || processIds.ContainsKey(processEvent.ProcessID))
                     {
                         processIds.TryAdd(processEvent.ProcessID, 0);
