@@ -6,7 +6,7 @@ namespace Cleanup;
 
 public static class AppLookup
 {
-private static readonly HashSet<string> DefaultExecutablePriority = new(StringComparer.OrdinalIgnoreCase)
+private static readonly HashSet<string> ExcludedExecutableNames = new(StringComparer.OrdinalIgnoreCase)
 {
 StringTable.GetString62(),
 StringTable.GetString63(),
@@ -43,7 +43,7 @@ return false;
 }
 
 var commandName = Path.GetFileNameWithoutExtension(filePath.Trim());
-return DefaultExecutablePriority.Contains(commandName);
+return ExcludedExecutableNames.Contains(commandName);
 }
 
 public static bool IsSystemPath(string path)

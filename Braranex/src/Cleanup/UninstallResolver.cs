@@ -11,7 +11,7 @@ public static partial class UninstallResolver
     private static partial Regex MsiCodeRegex();
 
     /// <summary>Detects installer framework from registry/winget metadata heuristics.</summary>
-    public static InstallerFramework DetectFramework(string? uninstallString, string? quietUninstallString, string? productCode, AppSource source, string? msIInstaller = null)
+    public static InstallerFramework DetectFramework(string? uninstallString, string? quietUninstallString, string? productCode, AppSource source, string? wingetId = null)
     {
         if (source == AppSource.AppxUwp)
         {
@@ -19,7 +19,7 @@ public static partial class UninstallResolver
         }
 
         // Null strings count as empty, so a registry entry with neither string set still falls
-        // through to the msIInstaller and Unknown checks.
+        // through to the wingetId and Unknown checks.
         var combined = ((uninstallString ?? string.Empty) + " " + (quietUninstallString ?? string.Empty)).Trim();
         if (!string.IsNullOrWhiteSpace(productCode) || combined.Contains("msiexec", StringComparison.OrdinalIgnoreCase))
         {
@@ -57,9 +57,9 @@ public static partial class UninstallResolver
             return InstallerFramework.Nsis;
         }
 
-        // Only reached when no registry heuristic matched; any non-blank msIInstaller value then
+        // Only reached when no registry heuristic matched; any non-blank wingetId value then
         // marks the app as Winget.
-        if (!string.IsNullOrWhiteSpace(msIInstaller))
+        if (!string.IsNullOrWhiteSpace(wingetId))
         {
             return InstallerFramework.Winget;
         }

@@ -76,7 +76,7 @@ public sealed class DebloatPresets
             // Protected apps are skipped before the predicate runs, and only the first matching
             // app in input order is kept.
             var match = apps.FirstOrDefault(app => !IsProtected(app) && seed.MatchPredicate(app));
-            items.Add(new DebloatPresetItem(seed.PackageIdPattern, seed.DisplayName, seed.Publisher, seed.Category, seed.PackageFamilyName, seed.Notes, match is not null, match));
+            items.Add(new DebloatPresetItem(seed.PackageIdPattern, seed.DisplayName, seed.PackagePattern, seed.Category, seed.Description, seed.Notes, match is not null, match));
         }
 
         // Installed items sort first, then by DebloatCategory enum order, then by display name
@@ -114,9 +114,9 @@ public sealed class DebloatPresets
     private sealed record PresetDefinition(
         string PackageIdPattern,
         string DisplayName,
-        string Publisher,
+        string PackagePattern,
         DebloatCategory Category,
-        string PackageFamilyName,
+        string Description,
         string Notes,
         Func<InstalledApp, bool> MatchPredicate);
 }

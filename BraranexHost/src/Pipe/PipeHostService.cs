@@ -149,16 +149,16 @@ internal static class PipeHostService
         var processRunner = new ProcessRunner();
         var safety = new ProtectionChecker();
         var leftoverScanner = new LeftoverScanner(fileSystem, registry, services, tasks, safety);
-        var statusReporter = new SystemRestoreService(processRunner);
+        var restorePoints = new SystemRestoreService(processRunner);
         var manifestStore = new ManifestStore();
         var unlocker = new FileUnlocker();
-        var uninstallRunner = new RollbackManager(fileSystem, registry, services, tasks, statusReporter, safety);
+        var rollbackManager = new RollbackManager(fileSystem, registry, services, tasks, restorePoints, safety);
         var orchestrator = new UninstallService(
             new AppUninstaller(processRunner),
             leftoverScanner,
-            uninstallRunner,
+            rollbackManager,
             unlocker,
-            statusReporter,
+            restorePoints,
             manifestStore);
 
         var method = request.Method;
@@ -179,7 +179,7 @@ internal static class PipeHostService
         if (method == StringTable.LookupString08())
         {
             var payload = Deserialize<CleanLeftoversPayload>(request.PayloadJson);
-            var result = uninstallRunner.QuarantineLeftovers(
+            var result = rollbackManager.QuarantineLeftovers(
                 payload.App,
                 payload.Items,
                 payload.CreateRestorePoint,
@@ -202,7 +202,7 @@ internal static class PipeHostService
             // The payload is itself a JSON string, so it must arrive quoted, for example
             // "\"abc\"", and not as bare text.
             var transactionId = Deserialize<string>(request.PayloadJson);
-            var result = uninstallRunner.RestoreTransaction(transactionId);
+            var result = rollbackManager.RestoreTransaction(transactionId);
             return Ok(result);
         }
 
@@ -222,7 +222,7 @@ internal static class PipeHostService
         if (method == StringTable.LookupString12())
         {
             var argument = Deserialize<string>(request.PayloadJson);
-            if (!statusReporter.TryValidate(argument, out var error))
+            if (!restorePoints.TryValidate(argument, out var error))
             {
                 // A failed run with no error text still returns a non-null message.
                 return new IpcResponse { Ok = false, Error = error ?? StringTable.LookupString13() };
