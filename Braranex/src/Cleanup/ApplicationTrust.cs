@@ -61,14 +61,14 @@ public static class ApplicationTrust
         {
             try
             {
-                var candidates = Directory.EnumerateFiles(app.InstallLocation, StringTable.GetString221(), SearchOption.TopDirectoryOnly).Where(delegate (string file)
+                var candidates = Directory.EnumerateFiles(app.InstallLocation, StringTable.GetString221(), SearchOption.TopDirectoryOnly).Where(file =>
                 {
                     var fileName = Path.GetFileName(file);
                     return !fileName.Contains(StringTable.GetString881(), StringComparison.OrdinalIgnoreCase) && !fileName.Contains(StringTable.GetString463(), StringComparison.OrdinalIgnoreCase);
                 }).ToList();
                 if (candidates.Count > 0)
                 {
-                    return candidates.FirstOrDefault((string file) => Path.GetFileNameWithoutExtension(file).Contains(app.DisplayName.Split(' ')[0], StringComparison.OrdinalIgnoreCase)) ?? candidates[0];
+                    return candidates.FirstOrDefault(file => Path.GetFileNameWithoutExtension(file).Contains(app.DisplayName.Split(' ')[0], StringComparison.OrdinalIgnoreCase)) ?? candidates[0];
                 }
             }
             catch { }
